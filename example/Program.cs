@@ -23,7 +23,15 @@ do
 {
     ended = input.IsCompleted;
     Thread.Sleep(16);
-    app.SendMessage("Update");
+    try
+    {
+        app.SendMessage("Update");
+    }
+    catch (Exception e)
+    {
+        // As Unity does, an exception in a frame is logged and the next frame runs.
+        Debug.Log(e.InnerException);
+    }
 } while (!ended);
 
 // The send loop sends one message every 100 ms.
