@@ -88,7 +88,8 @@ public class TCPServer2Tests
             PlayerPrefs.SetString("UserSelection", selection);
             app.SendMessage("Update");
             app.SendMessage("Update");
-            Assert.Equal("startARAction," + selection, Receive(headset, 14 + selection.Length));
+            string message = "startARAction," + selection;
+            Assert.Equal(message, Receive(headset, message.Length));
         }
         AssertNothingMoreSent(headset);
     }
