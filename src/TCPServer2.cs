@@ -91,7 +91,17 @@ public class TCPServer2 : MonoBehaviour
     {
         // Runs on a thread-pool thread, not Unity's main thread; Update reads client from the main
         // thread.
-        this.client = this.socket.EndAcceptTcpClient(ar);
+        try
+        {
+            this.client = this.socket.EndAcceptTcpClient(ar);
+        }
+        catch (ObjectDisposedException)
+        {
+            // The listener was stopped while waiting for the headset
+            return;
+        }
+        // Listen again, so the headset can reconnect
+        this.socket.BeginAcceptTcpClient(new AsyncCallback(AcceptTcpClientCallback), this.socket);
         
         IPEndPoint remoteEndPoint = (IPEndPoint)this.client.Client.RemoteEndPoint;
         Debug.Log("Connected with " + remoteEndPoint.Address + " at port " + remoteEndPoint.Port);
@@ -135,7 +145,7 @@ public class TCPServer2 : MonoBehaviour
     }
 
     public async Task ProcessMessageQueue(){
-        while(true){
+        while(IsClientConnected()){
             if(messageQueue.TryDequeue(out string msg)){
                 Debug.Log("client: " + client);
                 // code block to process messqage 
@@ -150,6 +160,13 @@ public class TCPServer2 : MonoBehaviour
             // Add a delay to prevent busy-waiting
             await Task.Delay(100);
         } 
+    }
+
+    // Unity calls this when the component is destroyed or its scene is unloaded
+    private void OnDestroy()
+    {
+        this.client?.Close();
+        this.socket?.Stop();
     }
 
     // cause the server to stop 

@@ -66,6 +66,12 @@ public class TCPServer2Tests
         Assert.Contains("server is listening at 0.0.0.0:" + port + "...", log.ToString());
         Assert.True(SpinWait.SpinUntil(() => TCPServer2.init, 5000));
         Assert.Contains("Connected with 127.0.0.1 at port " + ((IPEndPoint)headset.Client.LocalEndPoint!).Port, log.ToString());
+
+        // The headset reconnects
+        headset.Close();
+        var again = new TcpClient("127.0.0.1", port);
+        string connected = "Connected with 127.0.0.1 at port " + ((IPEndPoint)again.Client.LocalEndPoint!).Port;
+        Assert.True(SpinWait.SpinUntil(() => log.ToString().Contains(connected), 5000));
     }
 
     [Fact]
