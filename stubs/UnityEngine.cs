@@ -29,7 +29,7 @@ namespace UnityEngine
 
     public static class Debug
     {
-        public static void Log(object message)
+        public static void Log(object? message)
         {
             Console.WriteLine(message);
         }
