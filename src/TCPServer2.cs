@@ -70,7 +70,7 @@ public class TCPServer2 : MonoBehaviour
                 Debug.Log("server is listening at " + IPAddress.Any + ":" + int.Parse(this.PortNumber) + "...");
                 marker = Instantiate(markerModel);
                 // Casuse the server to listen as a callback pattern 
-                this.socket.BeginAcceptTcpClient(new AsyncCallback(AcceptTcpClientCallback), this.socket);
+                this.socket.BeginAcceptTcpClient(AcceptTcpClientCallback, this.socket);
 
                 this.serverStarted = true;
             }
@@ -101,7 +101,7 @@ public class TCPServer2 : MonoBehaviour
             return;
         }
         // Listen again, so the headset can reconnect
-        this.socket.BeginAcceptTcpClient(new AsyncCallback(AcceptTcpClientCallback), this.socket);
+        this.socket.BeginAcceptTcpClient(AcceptTcpClientCallback, this.socket);
         
         IPEndPoint remoteEndPoint = (IPEndPoint)this.client.Client.RemoteEndPoint;
         Debug.Log("Connected with " + remoteEndPoint.Address + " at port " + remoteEndPoint.Port);
