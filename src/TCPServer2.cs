@@ -149,10 +149,8 @@ public class TCPServer2 : MonoBehaviour
             if(messageQueue.TryDequeue(out string msg)){
                 Debug.Log("client: " + client);
                 // code block to process messqage 
-                byte[] data = new byte[1024];
-                // Replaces the 1024-byte buffer; the sent length matches the message, and
-                // non-ASCII characters become '?'.
-                data = Encoding.ASCII.GetBytes(msg);
+                // Non-ASCII characters become '?'.
+                byte[] data = Encoding.ASCII.GetBytes(msg);
                 // Messages carry no delimiter, so two sends may arrive merged on the headset side.
                 client.Client.Send(data, data.Length, SocketFlags.None);
                 Debug.Log("send msg : " + msg);
