@@ -34,7 +34,7 @@ public class TCPServer2 : MonoBehaviour
 
     private void Update()
     {
-        // Check if this is the server I...e, the phone 
+        // Check if this is the server, i.e. the phone
         if (IsClientConnected())
         {
             // Returns null while no selection has been stored; that differs from the initial null
